@@ -1,0 +1,28 @@
+namespace HipaaTranslator.App;
+
+/// <summary>
+/// Application shell for HIPAA Translator using Shell navigation.
+/// </summary>
+public partial class AppShell : Shell
+{
+    /// <summary>
+    /// Initializes the shell.
+    /// </summary>
+    public AppShell()
+    {
+        // Loads AppShell.xaml into this shell; it must run before shell items or routes are used.
+        InitializeComponent();
+    }
+
+}
+
+/// <summary>
+/// Transcript row for patient/provider display and TTS.
+/// </summary>
+public sealed record TranscriptRow(
+    string Header,
+    string Canonical,
+    string Translated,
+    string Source,
+    string SpeakText,
+    string SpeakLocale);

@@ -1,0 +1,172 @@
+using HipaaTranslator.App.Data;
+using HipaaTranslator.App.Models;
+using HipaaTranslator.App.Services;
+
+namespace HipaaTranslator.App;
+
+public partial class ConversationPage : ContentPage
+{
+    private readonly TranslationService _translationService;
+    private readonly ISpeechRecognitionService _speechToText;
+    private readonly ITextToSpeechService _textToSpeech;
+    private readonly AudioRecorderService _audioRecorder;
+    private readonly OfflineStorageService _offlineStorage;
+    private readonly UserSettingsService _settingsService;
+
+    private bool _isPushToTalkActive;
+
+    public ConversationPage(
+        TranslationService translationService, 
+        ISpeechRecognitionService speechToText,
+        ITextToSpeechService textToSpeech,
+        AudioRecorderService audioRecorder,
+        OfflineStorageService offlineStorage,
+        UserSettingsService settingsService)
+    {
+        InitializeComponent();
+        _translationService = translationService;
+        _speechToText = speechToText;
+        _textToSpeech = textToSpeech;
+        _audioRecorder = audioRecorder;
+        _offlineStorage = offlineStorage;
+        _settingsService = settingsService;
+    }
+
+    private async void OnNewConversationClicked(object? sender, EventArgs e)
+    {
+        try
+        {
+            await _translationService.CreateConversationAsync();
+            await UpdateStatusAsync("Conversation ready");
+        }
+        catch (Exception ex)
+        {
+            await DisplayAlert("Error", $"Could not start conversation: {ex.Message}", "OK");
+            await UpdateStatusAsync("Offline mode");
+        }
+    }
+
+    private async void OnPushToTalkPressed(object? sender, EventArgs e)
+    {
+        _isPushToTalkActive = true;
+        await UpdateStatusAsync("Listening...");
+        
+        try 
+        {
+            await _audioRecorder.StartRecordingAsync();
+        }
+        catch (Exception ex)
+        {
+             await DisplayAlert("Microphone Error", ex.Message, "OK");
+        }
+    }
+
+    private async void OnPushToTalkReleased(object? sender, EventArgs e)
+    {
+        _isPushToTalkActive = false;
+        string? recordingPath = null;
+        try
+        {
+             // If stopping fails, recordingPath stays null and processing continues, so the
+             // message can still be sent without any audio.
+             recordingPath = await _audioRecorder.StopRecordingAsync();
+        }
+        catch (Exception ex)
+        {
+             await DisplayAlert("Recording Error", $"Failed to save audio: {ex.Message}", "OK");
+        }
+
+        await UpdateStatusAsync("Processing...");
+        
+        // Speech is always recognized as US English here; the recipient language from settings is
+        // used only for reading messages aloud.
+        var culture = new System.Globalization.CultureInfo("en-US"); 
+        
+        string? text = null;
+        try
+        {
+            // Recognition starts only after the recorder has stopped, so it listens separately
+            // from the saved audio file rather than transcribing it.
+            text = await _speechToText.RecognizeAsync(culture);
+        }
+        catch(Exception ex)
+        {
+             // If cancelled or error
+             await UpdateStatusAsync("Failed");
+             System.Diagnostics.Debug.WriteLine($"STT Error: {ex.Message}");
+             // A recognition failure ends the handler before anything is uploaded or sent; the
+             // recording file is left on disk.
+             return; // Don't proceed if speech fails
+        }
+        
+        if (!string.IsNullOrWhiteSpace(text))
+        {
+            string? audioUrl = null;
+            
+            // Upload is attempted only with a recorded file and internet access; otherwise
+            // audioUrl stays null and the message still goes out with text only.
+            if (recordingPath != null && Connectivity.Current.NetworkAccess == NetworkAccess.Internet)
+            {
+                 try { 
+                    audioUrl = await _translationService.UploadAndSaveAudioAsync(recordingPath, "User");
+                    // The local file is deleted only after a successful upload, yet its path is
+                    // still passed on as localPath below, so the message may reference a file that
+                    // no longer exists.
+                    if (File.Exists(recordingPath)) File.Delete(recordingPath);
+                 } 
+                 catch { /* Ignore upload failure */ }
+            }
+            
+            // Save recording path locally for offline history
+            string? localPath = recordingPath;
+            
+            await _translationService.SendMessageAsync(text, "PushToTalk", audioUrl, localPath);
+            await UpdateStatusAsync("Sent");
+            await ChatView.ScrollToAsync(_translationService.Messages.LastOrDefault(), ScrollToPosition.End, true);
+        }
+        else
+        {
+            await UpdateStatusAsync("No speech detected");
+        }
+    }
+
+    private async void OnSettingsClicked(object? sender, EventArgs e)
+    {
+        await Shell.Current.GoToAsync("//Settings");
+    }
+    
+    private async void OnPlayAudioTapped(object? sender, TappedEventArgs e)
+    {
+         // Only a Grid bound to a MessageBubble is handled; taps from any other sender are ignored
+         // silently.
+         if (sender is Grid grid && grid.BindingContext is MessageBubble bubble)
+         {
+             await UpdateStatusAsync("Speaking...");
+             try 
+             {
+                   var settings = await _settingsService.GetSettingsAsync();
+                   var targetLang = settings.RecipientLanguage; // e.g. "es"
+                   
+                   // Throws for an unknown culture name such as an empty or misspelled setting;
+                   // the catch below reports this as "TTS Failed".
+                   var culture = new System.Globalization.CultureInfo(targetLang);
+                   
+                   await _textToSpeech.SpeakAsync(bubble.Content, culture);
+                   await UpdateStatusAsync("Ready");
+             }
+             catch(Exception ex)
+             {
+                   await UpdateStatusAsync("TTS Failed");
+                   System.Diagnostics.Debug.WriteLine($"TTS Error: {ex}");
+             }
+         }
+    }
+
+    private async Task UpdateStatusAsync(string status)
+    {
+        // The check guards against the label not being available yet; the update is marshalled to
+        // the main thread because it can run after awaits.
+        if (StatusLabel != null)
+            await MainThread.InvokeOnMainThreadAsync(() => StatusLabel.Text = status);
+    }
+}
