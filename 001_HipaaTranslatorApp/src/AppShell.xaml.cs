@@ -18,6 +18,7 @@ public partial class AppShell : Shell
 
 /// <summary>
 /// Transcript row for patient/provider display and TTS.
+/// Rows are copies of the session messages, so editing a row never changes the stored message.
 /// </summary>
 public sealed record TranscriptRow(
     string Header,
@@ -25,4 +26,12 @@ public sealed record TranscriptRow(
     string Translated,
     string Source,
     string SpeakText,
-    string SpeakLocale);
+    string SpeakLocale)
+{
+    public TranscriptRow()
+        : this(string.Empty, string.Empty, string.Empty, string.Empty, string.Empty, string.Empty)
+    {
+    }
+
+    public string Id { get; init; } = "";
+}

@@ -4,7 +4,6 @@ using HipaaTranslator.App.Services.Api;
 using HipaaTranslator.App;
 using HipaaTranslator.App.UI.Icons;
 using HipaaTranslator.Core.Services;
-using HipaaTranslator.Data;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 using System.Text.Json;
@@ -552,7 +551,7 @@ public partial class ConversationPage : ContentPage
 
     private void StartPulseAnimation(SessionRole role)
     {
-        if (_a11y.PulseStyle == AccessibilityService.PulseAnimationStyle.None)
+        if (_a11y.PulseStyle == PulseStyle.Off)
         {
             return;
         }

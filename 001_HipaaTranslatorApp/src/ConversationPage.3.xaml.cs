@@ -114,7 +114,7 @@ public partial class ConversationPage : ContentPage
             {
                 // Pulls from the last seen sequence rather than the pushed seq, so missed events
                 // are fetched too; 500 caps one pull.
-                await RefreshIncrementalAsync(_lastSeq, 500, CancellationToken.None, playPartnerAudio: true);
+                await RefreshIncrementalAsync(_lastSeq, 500, CancellationToken.None, autoPlayIncoming: true);
             }
             catch (Exception ex)
             {

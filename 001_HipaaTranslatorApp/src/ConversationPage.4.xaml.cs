@@ -7,17 +7,6 @@ using HipaaTranslator.App.Services;
 
 namespace HipaaTranslator.App;
 
-/// <summary>
-/// Rows are copies of the session messages, so editing a row never changes the stored message.
-/// </summary>
-public sealed class TranscriptRow
-{
-    public string Id { get; set; } = "";
-    public string? Header { get; set; }
-    public string? Canonical { get; set; }
-    public string? Translated { get; set; }
-}
-
 public partial class ConversationPage : ContentPage
 {
     private readonly List<TranscriptRow> _rows = new();

@@ -1,27 +1,28 @@
 using HipaaTranslator.App.Data;
 using HipaaTranslator.App.Models;
 using HipaaTranslator.App.Services;
+using HipaaTranslator.Core.Services;
 
 namespace HipaaTranslator.App;
 
 public partial class ConversationPage : ContentPage
 {
     private readonly TranslationService _translationService;
-    private readonly ISpeechRecognitionService _speechToText;
+    private readonly ISpeechToTextService _speechToText;
     private readonly ITextToSpeechService _textToSpeech;
     private readonly AudioRecorderService _audioRecorder;
     private readonly OfflineStorageService _offlineStorage;
-    private readonly UserSettingsService _settingsService;
+    private readonly UserProfileService _settingsService;
 
     private bool _isPushToTalkActive;
 
     public ConversationPage(
         TranslationService translationService, 
-        ISpeechRecognitionService speechToText,
+        ISpeechToTextService speechToText,
         ITextToSpeechService textToSpeech,
         AudioRecorderService audioRecorder,
         OfflineStorageService offlineStorage,
-        UserSettingsService settingsService)
+        UserProfileService settingsService)
     {
         InitializeComponent();
         _translationService = translationService;
@@ -87,7 +88,7 @@ public partial class ConversationPage : ContentPage
         {
             // Recognition starts only after the recorder has stopped, so it listens separately
             // from the saved audio file rather than transcribing it.
-            text = await _speechToText.RecognizeAsync(culture);
+            text = (await _speechToText.RecognizeOnceAsync(culture.Name, CancellationToken.None)).Text;
         }
         catch(Exception ex)
         {
@@ -122,7 +123,7 @@ public partial class ConversationPage : ContentPage
             
             await _translationService.SendMessageAsync(text, "PushToTalk", audioUrl, localPath);
             await UpdateStatusAsync("Sent");
-            await ChatView.ScrollToAsync(_translationService.Messages.LastOrDefault(), ScrollToPosition.End, true);
+            ChatView.ScrollTo(_translationService.Messages.LastOrDefault(), position: ScrollToPosition.End, animate: true);
         }
         else
         {
@@ -144,14 +145,14 @@ public partial class ConversationPage : ContentPage
              await UpdateStatusAsync("Speaking...");
              try 
              {
-                   var settings = await _settingsService.GetSettingsAsync();
-                   var targetLang = settings.RecipientLanguage; // e.g. "es"
+                   var settings = _settingsService.Load();
+                   var targetLang = settings.PreferredLanguageCode; // e.g. "es"
                    
                    // Throws for an unknown culture name such as an empty or misspelled setting;
                    // the catch below reports this as "TTS Failed".
                    var culture = new System.Globalization.CultureInfo(targetLang);
                    
-                   await _textToSpeech.SpeakAsync(bubble.Content, culture);
+                   await _textToSpeech.SpeakAsync(bubble.Content, culture.Name);
                    await UpdateStatusAsync("Ready");
              }
              catch(Exception ex)

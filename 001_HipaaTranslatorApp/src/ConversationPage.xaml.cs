@@ -10,6 +10,190 @@ namespace HipaaTranslator.App;
 
 public partial class ConversationPage : ContentPage
 {
+    private const string LanguagePreferenceEventKind = "language-preference";
+    private const string DeviceStatusEventKind = "device-status";
+
+    private readonly SessionIdentity _identity;
+    private readonly SessionApiClient _api;
+    private readonly SessionRealtimeClient _realtime;
+    private readonly IEncryptor _encryptor;
+    private readonly ISpeechToTextService _stt;
+    private readonly ITranslateService _translate;
+    private readonly ITextToSpeechService _tts;
+    private readonly UserProfileService _profileService;
+    private readonly AccessibilityService _a11y;
+    private readonly DeviceAudioStatusService _audioStatus;
+    private readonly IAppLogService _log;
+    private readonly IUserMessageService _messages;
+    private readonly IServiceProvider _services;
+    private readonly bool _sharedDeviceMode;
+    private readonly string? _initialProviderLangCode;
+    private readonly string? _initialPatientLangCode;
+    private readonly Dictionary<SessionRole, DateTimeOffset> _latestLanguagePreferenceByRole = new();
+    private readonly Dictionary<SessionRole, DeviceStatusPayload> _deviceStatusByRole = new();
+    private readonly Dictionary<SessionRole, DateTimeOffset> _latestDeviceStatusByRole = new();
+
+    private long _lastSeq;
+    private bool _started;
+    private bool _isWorking;
+    private bool _keyWarningShown;
+    private bool _suppressLanguageSelectionEvents;
+    private bool _microphoneReady;
+    private bool _speakerReady;
+    private bool _partnerConnected;
+    private bool _authExpiredHandled;
+    private bool _layoutStateInitialized;
+    private bool _isLandscape;
+    private bool? _lastTurnAvailable;
+    private bool? _lastObservedMicReady;
+    private int? _lastObservedVolumePercent;
+    private string? _lastTurnAnnouncement;
+    private string _partnerDisplayName = "Partner";
+    private string _partnerLanguageTitle = "language not shared yet";
+    private SessionRole? _recordingRole;
+    private Guid? _activeParticipantId;
+    private CancellationTokenSource? _recordingCts;
+    private CancellationTokenSource? _pulseAnimationCts;
+    private CancellationTokenSource? _deviceStatusMonitorCts;
+
+    /// <summary>
+    /// Mode and the locked languages come from what the setup page stored for this session.
+    /// </summary>
+    [ActivatorUtilitiesConstructor]
+    public ConversationPage(
+        SessionIdentity identity,
+        SessionFlowStore flowStore,
+        SessionApiClient api,
+        SessionRealtimeClient realtime,
+        IEncryptor encryptor,
+        ISpeechToTextService stt,
+        ITranslateService translate,
+        ITextToSpeechService tts,
+        UserProfileService profileService,
+        AccessibilityService a11y,
+        DeviceAudioStatusService audioStatus,
+        IAppLogService log,
+        IUserMessageService messages,
+        IServiceProvider services)
+    {
+        InitializeComponent();
+        // The session's host speaks as the provider.
+        _identity = identity.Role == SessionRole.Host ? identity with { Role = SessionRole.Provider } : identity;
+        _api = api;
+        _realtime = realtime;
+        _encryptor = encryptor;
+        _stt = stt;
+        _translate = translate;
+        _tts = tts;
+        _profileService = profileService;
+        _a11y = a11y;
+        _audioStatus = audioStatus;
+        _log = log;
+        _messages = messages;
+        _services = services;
+
+        var flow = flowStore.Load(identity.SessionId, identity.ParticipantId, SessionMode.TwoDevice);
+        _sharedDeviceMode = flow.Mode == SessionMode.SharedDevice;
+        if (flow.LanguageLocked)
+        {
+            _initialProviderLangCode = flow.ProviderLanguage;
+            _initialPatientLangCode = flow.PatientLanguage;
+        }
+
+        var titles = LanguageCatalog.Options.Select(o => o.Title).ToList();
+        ProviderLangPicker.ItemsSource = titles;
+        PatientLangPicker.ItemsSource = titles.ToList();
+
+        ApplyConversationIcons();
+        ApplyAccessibilityPreferences();
+        ConfigureScreenByRole();
+        ApplyPreferredLanguageDefaults();
+        UpdateLanguageValueLabels();
+        SetBusy(false);
+    }
+
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        if (_started)
+        {
+            return;
+        }
+
+        _started = true;
+        _realtime.OnParticipantConnected += Realtime_OnParticipantConnected;
+        _realtime.OnParticipantDisconnected += Realtime_OnParticipantDisconnected;
+        _realtime.OnEventNew += Realtime_OnEventNew;
+        _realtime.OnTurnChanged += Realtime_OnTurnChanged;
+        _profileService.ProfileChanged += ProfileService_ProfileChanged;
+
+        await CheckAudioCapabilitiesAsync();
+        if (IsTokenExpired())
+        {
+            await HandleAuthorizationExpiredAsync("Access token expired before the conversation opened.");
+            return;
+        }
+
+        try
+        {
+            await _realtime.ConnectAsync(_identity.AccessToken, CancellationToken.None);
+            await RefreshIncrementalAsync(_lastSeq, 500, CancellationToken.None);
+            await PublishDefaultLanguagePreferenceAsync(CancellationToken.None);
+            StartDeviceStatusMonitor();
+            StatusLabel.Text = "Ready";
+        }
+        catch (Exception ex) when (IsUnauthorized(ex))
+        {
+            await HandleAuthorizationExpiredAsync("Conversation start returned unauthorized.", ex);
+        }
+        catch (Exception ex)
+        {
+            StatusLabel.Text = "Offline";
+            await _log.LogErrorAsync("ConversationPage", "Conversation start failed", ex, null, _identity);
+        }
+    }
+
+    /// <summary>
+    /// A page pushed on top (settings) keeps the conversation running; leaving it stops everything.
+    /// </summary>
+    protected override async void OnNavigatedFrom(NavigatedFromEventArgs args)
+    {
+        base.OnNavigatedFrom(args);
+        if (args.NavigationType == NavigationType.Push || !_started)
+        {
+            return;
+        }
+
+        _started = false;
+        StopDeviceStatusMonitor();
+        StopPulseAnimation();
+        _recordingCts?.Cancel();
+        _realtime.OnParticipantConnected -= Realtime_OnParticipantConnected;
+        _realtime.OnParticipantDisconnected -= Realtime_OnParticipantDisconnected;
+        _realtime.OnEventNew -= Realtime_OnEventNew;
+        _realtime.OnTurnChanged -= Realtime_OnTurnChanged;
+        _profileService.ProfileChanged -= ProfileService_ProfileChanged;
+        try
+        {
+            await _realtime.DisconnectAsync(CancellationToken.None);
+        }
+        catch (Exception ex)
+        {
+            await _log.LogErrorAsync("ConversationPage", "Realtime disconnect failed", ex, null, _identity);
+        }
+    }
+
+    protected override void OnSizeAllocated(double width, double height)
+    {
+        base.OnSizeAllocated(width, height);
+        ApplyLayoutState(width, height);
+    }
+
+    private async void SettingsButton_Clicked(object? sender, EventArgs e)
+    {
+        await Navigation.PushAsync(_services.GetRequiredService<SettingsPage>());
+    }
+
     /// <summary>
     /// Pulls events after afterSeq, decrypts each "message" event and routes it as a language
     /// preference, device status or transcript utterance, then rebinds both transcript lists.

@@ -72,7 +72,7 @@ public partial class StartSessionPage : ContentPage
             // An empty or blank name falls back to the same date-based default set in the
             // constructor, e.g. "Mar 5 Session".
             var title = string.IsNullOrWhiteSpace(SessionNameEntry.Text) ? $"{DateTime.Now:MMM d} Session" : SessionNameEntry.Text.Trim();
-            var created = await _api.CreateSessionAsync(hostDisplayName);
+            var created = await _api.CreateSessionAsync(hostDisplayName, CancellationToken.None);
             var identity = new SessionIdentity(created.SessionId, created.ParticipantId, SessionRole.Host, hostDisplayName, created.AccessToken, created.ExpiresAt);
             // Identity, name, metrics, roster and flow mode are all recorded before any
             // navigation, so the setup pages find the session already stored.
@@ -96,7 +96,7 @@ public partial class StartSessionPage : ContentPage
                 return;
             }
 
-            var invite = await _api.CreateInviteAsync(created.SessionId, SessionRole.Patient, "Patient", 120);
+            var invite = await _api.CreateInviteAsync(created.SessionId, SessionRole.Patient, "Patient", 120, CancellationToken.None);
             var webBase = _settings.ApiBaseUrl.TrimEnd('/');
             if (webBase.EndsWith("/api", StringComparison.OrdinalIgnoreCase))
                 webBase = webBase[..^"/api".Length];

@@ -9,6 +9,8 @@ public class UserProfileService
 {
     private readonly AppSettingsService _settingsService;
 
+    public event EventHandler<UserProfile>? ProfileChanged;
+
     public UserProfileService(AppSettingsService settingsService)
     {
         _settingsService = settingsService;
@@ -40,5 +42,6 @@ public class UserProfileService
     {
         var json = JsonSerializer.Serialize(profile);
         _settingsService.Set(AppSettingsService.Keys.UserProfile, json);
+        ProfileChanged?.Invoke(this, profile);
     }
 }

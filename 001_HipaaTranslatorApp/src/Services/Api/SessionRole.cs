@@ -9,4 +9,5 @@ public enum SessionRole
     Host,
     Provider,
     Patient,
+    Unknown,
 }

@@ -1,0 +1,2 @@
+// Stand-in session server: see SessionServer.cs.
+await HipaaTranslator.Server.SessionServer.Build(args).RunAsync();
