@@ -55,7 +55,9 @@ public static class Screen
     /// </summary>
     public static void TapInRow(ItemsView list, int index, string button)
     {
-        var row = CreateRow(list, list.ItemsSource.Cast<object>().ElementAt(index));
+        var items = list.ItemsSource?.Cast<object>().ToList() ?? [];
+        if (index < 0 || index >= items.Count) throw new InvalidOperationException($"The list has {items.Count} row(s).");
+        var row = CreateRow(list, items[index]);
         var target = row.FindByName(button) as Button
             ?? Descendants(row).OfType<Button>().FirstOrDefault(b => string.Equals(b.Text, button, StringComparison.OrdinalIgnoreCase))
             ?? throw new InvalidOperationException($"No button {button} in row {index}.");

@@ -290,7 +290,9 @@ public sealed class TerminalDevice
     {
         var device = _current!;
         var answer = device.NextAnswer((string)__args[2]);
-        device._output.WriteLine($"ALERT: {__args[0]} - {__args[1]} [{__args[2]}/{__args[3]}] -> {answer}");
+        device._output.WriteLine(__args[2] is null
+            ? $"ALERT: {__args[0]} - {__args[1]} [{__args[3]}]"
+            : $"ALERT: {__args[0]} - {__args[1]} [{__args[2]}/{__args[3]}] -> {answer}");
         __result = Task.FromResult(string.Equals(answer, (string)__args[2], StringComparison.OrdinalIgnoreCase));
         return false;
     }
