@@ -52,7 +52,7 @@ public sealed class TwoDeviceTests
         device.Host.Execute($"link hipaatranslator://session?sessionId={Guid.NewGuid()}");
         device.Host.Execute("link hipaatranslator://join");
         await device.DoAsync("== SessionPage", $"link hipaatranslator://session?sessionId={identity.SessionId}");
-        Assert.Equal(1, Regex.Matches(device.Output.ToString()[mark..], "== ").Count);
+        Assert.Single(Regex.Matches(device.Output.ToString()[mark..], "== "));
         await device.WaitUntilAsync(() => device.Element<Label>("ParticipantsStatusLabel").Text == "1 in the session");
         Assert.Matches(@"label SessionCodeLabel: Session code: [0-9A-F]{6}\n", device.Show());
     }
