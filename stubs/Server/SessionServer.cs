@@ -31,13 +31,14 @@ public static class SessionServer
         builder.Services.AddSignalR();
 
         var app = builder.Build();
-        if (app.Urls.Count == 0 && string.IsNullOrWhiteSpace(builder.Configuration["urls"]))
+        var urls = builder.Configuration["urls"];
+        if (string.IsNullOrWhiteSpace(urls))
         {
+            urls = DefaultUrl;
             app.Urls.Add(DefaultUrl);
         }
 
-        var urls = app.Urls.Count > 0 ? app.Urls.ToList() : builder.Configuration["urls"]!.Split(';').ToList();
-        foreach (var url in urls)
+        foreach (var url in urls.Split(';'))
         {
             if (!IsLoopback(url)) throw new InvalidOperationException($"The stand-in server listens on loopback only, not '{url}'.");
         }
