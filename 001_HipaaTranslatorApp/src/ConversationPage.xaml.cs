@@ -156,9 +156,9 @@ public partial class ConversationPage : ContentPage
     /// <summary>
     /// A page pushed on top (settings) keeps the conversation running; leaving it stops everything.
     /// </summary>
-    protected override async void OnNavigatedFrom(NavigatedFromEventArgs args)
+    protected override async void OnNavigatingFrom(NavigatingFromEventArgs args)
     {
-        base.OnNavigatedFrom(args);
+        base.OnNavigatingFrom(args);
         if (args.NavigationType == NavigationType.Push || !_started)
         {
             return;

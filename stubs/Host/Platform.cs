@@ -25,6 +25,7 @@ public sealed class MainLoop : SynchronizationContext
 {
     private readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> _queue = new();
     private readonly Action<Exception> _onError;
+    private int _pendingWork;
 
     public MainLoop(Action<Exception> onError)
     {
@@ -36,6 +37,15 @@ public sealed class MainLoop : SynchronizationContext
     public Thread Thread { get; }
 
     public bool IsCurrent => Thread.CurrentThread == Thread;
+
+    /// <summary>
+    /// Async void work started on this thread (event handlers, a page appearing) that has not ended.
+    /// </summary>
+    public bool IsBusy => Volatile.Read(ref _pendingWork) > 0;
+
+    public override void OperationStarted() => Interlocked.Increment(ref _pendingWork);
+
+    public override void OperationCompleted() => Interlocked.Decrement(ref _pendingWork);
 
     public override void Post(SendOrPostCallback d, object? state)
     {

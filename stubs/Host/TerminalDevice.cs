@@ -7,6 +7,7 @@ using System.Reflection;
 using HarmonyLib;
 using HipaaTranslator.App;
 using HipaaTranslator.App.Services.Api;
+using Microsoft.CognitiveServices.Speech;
 using Microsoft.CognitiveServices.Speech.Audio;
 using Microsoft.Maui;
 using Microsoft.Maui.Accessibility;
@@ -91,7 +92,21 @@ public sealed class TerminalDevice
         Console.SetOut(output);
         device.SetPlatformHooks();
         device.Loop.InvokeAsync(() => { device.StartApp(); return true; }).GetAwaiter().GetResult();
+        device.Settle();
         return device;
+    }
+
+    /// <summary>
+    /// Waits until the work the start or a command set off on the main thread has ended (a new
+    /// page shown and loaded), or it waits for the microphone.
+    /// </summary>
+    private void Settle()
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (Loop.IsBusy && !SpeechRecognizer.IsWaitingForSpeech && DateTime.UtcNow < deadline)
+        {
+            Thread.Sleep(20);
+        }
     }
 
     private void SetPlatformHooks()
@@ -147,8 +162,7 @@ public sealed class TerminalDevice
     }
 
     /// <summary>
-    /// Runs one command; the main-thread part is finished when this returns, though work it
-    /// started (network calls, speech) may still be running.
+    /// Runs one command; returns when the work it started has ended or waits for the microphone.
     /// </summary>
     public bool Execute(string line)
     {
@@ -177,6 +191,7 @@ public sealed class TerminalDevice
         try
         {
             Loop.InvokeAsync(() => { RunOnMain(parts[0].ToLowerInvariant(), argument); return true; }).GetAwaiter().GetResult();
+            Settle();
         }
         catch (Exception ex)
         {

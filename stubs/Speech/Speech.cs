@@ -65,7 +65,14 @@ namespace Microsoft.CognitiveServices.Speech
     public sealed class SpeechRecognizer(SpeechConfig config, AudioConfig audioConfig) : IDisposable
     {
         private static readonly TimeSpan InitialSilenceTimeout = TimeSpan.FromSeconds(5);
+        private static int _waitingForSpeech;
         private readonly CancellationTokenSource _disposed = new();
+
+        /// <summary>
+        /// True while a recognition waits for the microphone's next line (the device host's cue
+        /// to take its next command).
+        /// </summary>
+        public static bool IsWaitingForSpeech => Volatile.Read(ref _waitingForSpeech) > 0;
 
         public async Task<SpeechRecognitionResult> RecognizeOnceAsync()
         {
@@ -77,24 +84,34 @@ namespace Microsoft.CognitiveServices.Speech
             }
 
             var deadline = DateTime.UtcNow + InitialSilenceTimeout;
-            while (DateTime.UtcNow < deadline && !_disposed.IsCancellationRequested)
+            var waiting = false;
+            try
             {
-                var line = AudioConfig.TakeNextLine(micFile);
-                if (line is not null)
+                while (DateTime.UtcNow < deadline && !_disposed.IsCancellationRequested)
                 {
-                    return string.IsNullOrWhiteSpace(line)
-                        ? new SpeechRecognitionResult(ResultReason.NoMatch, string.Empty)
-                        : new SpeechRecognitionResult(ResultReason.RecognizedSpeech, line.Trim());
-                }
+                    var line = AudioConfig.TakeNextLine(micFile);
+                    if (line is not null)
+                    {
+                        return string.IsNullOrWhiteSpace(line)
+                            ? new SpeechRecognitionResult(ResultReason.NoMatch, string.Empty)
+                            : new SpeechRecognitionResult(ResultReason.RecognizedSpeech, line.Trim());
+                    }
 
-                try
-                {
-                    await Task.Delay(100, _disposed.Token);
+                    if (!waiting) Interlocked.Increment(ref _waitingForSpeech);
+                    waiting = true;
+                    try
+                    {
+                        await Task.Delay(100, _disposed.Token);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        break;
+                    }
                 }
-                catch (OperationCanceledException)
-                {
-                    break;
-                }
+            }
+            finally
+            {
+                if (waiting) Interlocked.Decrement(ref _waitingForSpeech);
             }
 
             return new SpeechRecognitionResult(ResultReason.NoMatch, string.Empty);

@@ -38,6 +38,14 @@ public sealed class TwoDeviceTests
         await patient.DoAsync("> tap", "say Me duele la rodilla", "tap PatientSpeakButton");
         await provider.Output.WaitForAsync("[azure speech en-US en-US-JennyNeural] [en] Me duele la rodilla");
         await provider.WaitUntilAsync(() => provider.Element<CollectionView>("TranscriptList").ItemsSource is IList<TranscriptRow> { Count: 2 });
+
+        // Leaving stops the patient's conversation; opened again from its session page, it connects anew.
+        await patient.DoAsync("== TwoDeviceSetupPage", "tap BackButton");
+        await provider.WaitUntilAsync(() => provider.Element<Label>("TurnStatusLabel").Text == "Waiting for partner");
+        await patient.DoAsync("== SessionPage", "back", "back", "row ActiveSessionsList 0 OpenSessionButton");
+        await patient.DoAsync("== ConversationPage", "tap OpenConversationButton");
+        await provider.WaitUntilAsync(() => provider.Element<Label>("TurnStatusLabel").Text == "Patient is connected (Spanish (Mexico))");
+        await patient.DoAsync("TurnStatusLabel: Provider is connected (English (US))", "wait 3000", "show");
     }
 
     [Fact]
