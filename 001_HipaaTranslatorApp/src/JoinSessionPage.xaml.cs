@@ -14,6 +14,7 @@ public partial class JoinSessionPage : ContentPage
     private readonly SessionRosterStore _roster;
     private readonly SessionFlowStore _flow;
     private readonly UserProfileService _profileService;
+    private readonly DeviceRegistrationService _deviceRegistration;
     private readonly IAppLogService _log;
     private readonly IUserMessageService _messages;
     private readonly IServiceProvider _services;
@@ -27,6 +28,7 @@ public partial class JoinSessionPage : ContentPage
         SessionRosterStore roster,
         SessionFlowStore flow,
         UserProfileService profileService,
+        DeviceRegistrationService deviceRegistration,
         IAppLogService log,
         IUserMessageService messages,
         IServiceProvider services,
@@ -39,6 +41,7 @@ public partial class JoinSessionPage : ContentPage
         _roster = roster;
         _flow = flow;
         _profileService = profileService;
+        _deviceRegistration = deviceRegistration;
         _log = log;
         _messages = messages;
         _services = services;
@@ -72,6 +75,14 @@ public partial class JoinSessionPage : ContentPage
 
             await _log.LogInfoAsync("JoinSessionPage", "Session join completed",
                 $"SessionId={joined.SessionId:D}; Role={joined.Role}", identity);
+            try
+            {
+                await _deviceRegistration.RegisterAsync(identity, enabled: true, CancellationToken.None);
+            }
+            catch (Exception ex)
+            {
+                await _log.LogErrorAsync("JoinSessionPage", "Device registration failed", ex, null, identity);
+            }
             var setup = ActivatorUtilities.CreateInstance<TwoDeviceSetupPage>(
                 _services, identity, SessionMode.TwoDevice, joined.SessionCode, false);
             await Navigation.PushAsync(setup);

@@ -12,6 +12,7 @@ public partial class StartSessionPage : ContentPage
     private readonly SessionRosterStore _roster;
     private readonly SessionFlowStore _flow;
     private readonly UserProfileService _profileService;
+    private readonly DeviceRegistrationService _deviceRegistration;
     private readonly IAppLogService _log;
     private readonly IUserMessageService _messages;
     private readonly IServiceProvider _services;
@@ -24,6 +25,7 @@ public partial class StartSessionPage : ContentPage
         SessionRosterStore roster,
         SessionFlowStore flow,
         UserProfileService profileService,
+        DeviceRegistrationService deviceRegistration,
         IAppLogService log,
         IUserMessageService messages,
         IServiceProvider services)
@@ -35,6 +37,7 @@ public partial class StartSessionPage : ContentPage
         _roster = roster;
         _flow = flow;
         _profileService = profileService;
+        _deviceRegistration = deviceRegistration;
         _log = log;
         _messages = messages;
         _services = services;
@@ -86,6 +89,14 @@ public partial class StartSessionPage : ContentPage
             SessionCodeLabel.Text = "Session ID: " + created.SessionCode;
             await _log.LogInfoAsync("StartSessionPage", "Session started",
                 $"SessionId={created.SessionId:D}; Code={created.SessionCode}; Mode={mode}", identity);
+            try
+            {
+                await _deviceRegistration.RegisterAsync(identity, enabled: true, CancellationToken.None);
+            }
+            catch (Exception ex)
+            {
+                await _log.LogErrorAsync("StartSessionPage", "Device registration failed", ex, null, identity);
+            }
 
             if (mode == SessionMode.SharedDevice)
             {

@@ -26,6 +26,7 @@ public sealed class TwoDeviceTests
         await patient.DoAsync("== ConversationPage", "pick LanguagePicker Spanish", "tap ContinueButton");
         await provider.WaitUntilAsync(() => provider.Element<Label>("TurnStatusLabel").Text == "Patient is connected (Spanish (Mexico))");
         await patient.DoAsync("TurnStatusLabel: Provider is connected (English (US))", "wait 500", "show");
+        lock (server.State.Sync) Assert.Equal(2, server.State.Devices.Select(d => d.DeviceId).Distinct().Count());
 
         // While the provider listens, the patient's mic button is hidden.
         provider.Host.Execute("tap ProviderSpeakButton");
