@@ -84,34 +84,29 @@ namespace Microsoft.CognitiveServices.Speech
             }
 
             var deadline = DateTime.UtcNow + InitialSilenceTimeout;
-            var waiting = false;
-            try
+            while (DateTime.UtcNow < deadline && !_disposed.IsCancellationRequested)
             {
-                while (DateTime.UtcNow < deadline && !_disposed.IsCancellationRequested)
+                var line = AudioConfig.TakeNextLine(micFile);
+                if (line is not null)
                 {
-                    var line = AudioConfig.TakeNextLine(micFile);
-                    if (line is not null)
-                    {
-                        return string.IsNullOrWhiteSpace(line)
-                            ? new SpeechRecognitionResult(ResultReason.NoMatch, string.Empty)
-                            : new SpeechRecognitionResult(ResultReason.RecognizedSpeech, line.Trim());
-                    }
-
-                    if (!waiting) Interlocked.Increment(ref _waitingForSpeech);
-                    waiting = true;
-                    try
-                    {
-                        await Task.Delay(100, _disposed.Token);
-                    }
-                    catch (OperationCanceledException)
-                    {
-                        break;
-                    }
+                    return string.IsNullOrWhiteSpace(line)
+                        ? new SpeechRecognitionResult(ResultReason.NoMatch, string.Empty)
+                        : new SpeechRecognitionResult(ResultReason.RecognizedSpeech, line.Trim());
                 }
-            }
-            finally
-            {
-                if (waiting) Interlocked.Decrement(ref _waitingForSpeech);
+
+                Interlocked.Increment(ref _waitingForSpeech);
+                try
+                {
+                    await Task.Delay(100, _disposed.Token);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
+                finally
+                {
+                    Interlocked.Decrement(ref _waitingForSpeech);
+                }
             }
 
             return new SpeechRecognitionResult(ResultReason.NoMatch, string.Empty);
