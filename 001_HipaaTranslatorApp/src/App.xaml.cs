@@ -51,9 +51,10 @@ public partial class App : Microsoft.Maui.Controls.Application
 
         TaskScheduler.UnobservedTaskException += async (_, args) =>
         {
-            await _log.LogErrorAsync("TaskScheduler", "Unobserved task exception", args.Exception);
-            // Marks the exception observed so the runtime does not escalate it after logging.
+            // Marks the exception observed before the first await, while the runtime still waits
+            // on this handler, so it does not escalate it.
             args.SetObserved();
+            await _log.LogErrorAsync("TaskScheduler", "Unobserved task exception", args.Exception);
         };
 
         // A single navigation root is built here so deep-link handlers can push pages onto it
@@ -67,6 +68,9 @@ public partial class App : Microsoft.Maui.Controls.Application
 
     protected override Window CreateWindow(IActivationState? activationState)
     {
+        // A window the platform creates again in the same process takes the root over from the
+        // previous one.
+        if (_rootNavigationPage.Parent is Window previous) previous.Page = null;
         return new Window(_rootNavigationPage);
     }
 		

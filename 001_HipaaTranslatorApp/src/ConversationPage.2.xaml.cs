@@ -532,9 +532,9 @@ public partial class ConversationPage : ContentPage
             DoctorControlsPanel.Opacity = 1;
             PatientControlsPanel.Opacity = 1;
             DoctorConversationPanel.Background = Color.FromArgb("#EAF8EE");
-            PatientConversationPanel.Background = Color.FromArgb("#EAF5FF");
-            DoctorConversationPanel.Stroke = Color.FromArgb("#9DCFB0");
-            PatientConversationPanel.Stroke = Color.FromArgb("#9BC8E6");
+            PatientConversationPanel.Background = Color.FromArgb(_a11y.HighContrastPanels ? "#EAF4FF" : "#EAF5FF");
+            DoctorConversationPanel.Stroke = Color.FromArgb(_a11y.HighContrastPanels ? "#8FC7A0" : "#9DCFB0");
+            PatientConversationPanel.Stroke = Color.FromArgb(_a11y.HighContrastPanels ? "#8BBCE1" : "#9BC8E6");
             return;
         }
 
@@ -544,9 +544,9 @@ public partial class ConversationPage : ContentPage
         DoctorControlsPanel.Opacity = isProvider ? 1.0 : 0.58;
         PatientControlsPanel.Opacity = isProvider ? 0.58 : 1.0;
         DoctorConversationPanel.Background = Color.FromArgb("#EAF8EE");
-        PatientConversationPanel.Background = Color.FromArgb("#EAF5FF");
-        DoctorConversationPanel.Stroke = isProvider ? Color.FromArgb("#62B98A") : Color.FromArgb("#9DCFB0");
-        PatientConversationPanel.Stroke = isProvider ? Color.FromArgb("#9BC8E6") : Color.FromArgb("#5BA3D4");
+        PatientConversationPanel.Background = Color.FromArgb(_a11y.HighContrastPanels ? "#EAF4FF" : "#EAF5FF");
+        DoctorConversationPanel.Stroke = isProvider ? Color.FromArgb("#62B98A") : Color.FromArgb(_a11y.HighContrastPanels ? "#8FC7A0" : "#9DCFB0");
+        PatientConversationPanel.Stroke = isProvider ? Color.FromArgb(_a11y.HighContrastPanels ? "#8BBCE1" : "#9BC8E6") : Color.FromArgb("#5BA3D4");
     }
 
     private void StartPulseAnimation(SessionRole role)

@@ -15,6 +15,7 @@ public partial class ConversationPage : ContentPage
     private readonly UserProfileService _settingsService;
 
     private bool _isPushToTalkActive;
+    private Task<SpeechToTextResult>? _pushToTalkRecognition;
 
     public ConversationPage(
         TranslationService translationService, 
@@ -50,6 +51,10 @@ public partial class ConversationPage : ContentPage
     private async void OnPushToTalkPressed(object? sender, EventArgs e)
     {
         _isPushToTalkActive = true;
+        // Speech is always recognized as US English here; the recipient language from settings is
+        // used only for reading messages aloud. Recognition listens while the button is held.
+        var culture = new System.Globalization.CultureInfo("en-US");
+        _pushToTalkRecognition = _speechToText.RecognizeOnceAsync(culture.Name, CancellationToken.None);
         await UpdateStatusAsync("Listening...");
         
         try 
@@ -79,16 +84,12 @@ public partial class ConversationPage : ContentPage
 
         await UpdateStatusAsync("Processing...");
         
-        // Speech is always recognized as US English here; the recipient language from settings is
-        // used only for reading messages aloud.
-        var culture = new System.Globalization.CultureInfo("en-US"); 
-        
         string? text = null;
         try
         {
-            // Recognition starts only after the recorder has stopped, so it listens separately
-            // from the saved audio file rather than transcribing it.
-            text = (await _speechToText.RecognizeOnceAsync(culture.Name, CancellationToken.None)).Text;
+            // Recognition started when the button was pressed, so it heard what was said while
+            // the recorder ran.
+            text = (await _pushToTalkRecognition!).Text;
         }
         catch(Exception ex)
         {
@@ -110,16 +111,15 @@ public partial class ConversationPage : ContentPage
             {
                  try { 
                     audioUrl = await _translationService.UploadAndSaveAudioAsync(recordingPath, "User");
-                    // The local file is deleted only after a successful upload, yet its path is
-                    // still passed on as localPath below, so the message may reference a file that
-                    // no longer exists.
+                    // The local file is deleted only after a successful upload; localPath below
+                    // is then left empty.
                     if (File.Exists(recordingPath)) File.Delete(recordingPath);
                  } 
                  catch { /* Ignore upload failure */ }
             }
             
-            // Save recording path locally for offline history
-            string? localPath = recordingPath;
+            // Save recording path locally for offline history, while the file is still there
+            string? localPath = File.Exists(recordingPath) ? recordingPath : null;
             
             await _translationService.SendMessageAsync(text, "PushToTalk", audioUrl, localPath);
             await UpdateStatusAsync("Sent");

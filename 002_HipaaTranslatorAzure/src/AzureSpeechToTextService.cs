@@ -1,5 +1,6 @@
 using Microsoft.CognitiveServices.Speech;
 using Microsoft.CognitiveServices.Speech.Audio;
+using System.Text.RegularExpressions;
 using HipaaTranslator.Core.Services;
 
 namespace HipaaTranslator.Azure;
@@ -39,11 +40,11 @@ public sealed class AzureSpeechToTextService : ISpeechToTextService
             throw new TimeoutException($"Speech recognition timed out after {_options.SpeechRecognitionTimeoutSeconds} seconds.");
         }
 
-        // NoMatch (nothing recognised in the audio) is reported as the microphone being in use.
+        // NoMatch (nothing recognised in the audio) comes back as empty text.
         return result.Reason switch
         {
             ResultReason.RecognizedSpeech => new SpeechToTextResult(result.Text),
-            ResultReason.NoMatch => throw new MicrophoneUnavailableException("Mic is in use."),
+            ResultReason.NoMatch => new SpeechToTextResult(string.Empty),
             ResultReason.Canceled => throw new InvalidOperationException(GetCancellationMessage(result)),
             _ => throw new InvalidOperationException($"Speech recognition failed: {result.Reason}")
         };
@@ -93,14 +94,14 @@ public sealed class AzureSpeechToTextService : ISpeechToTextService
     }
 
     /// <summary>
-    /// Broad substring match: "mic" also hits words like "microsoft", so many unrelated errors map
-    /// to microphone trouble.
+    /// "mic" counts only as a whole word, so words like "microsoft" do not map to microphone
+    /// trouble.
     /// </summary>
     private static bool LooksLikeMicrophoneUnavailable(string details)
     {
         var normalized = details.ToLowerInvariant();
         return normalized.Contains("microphone", StringComparison.Ordinal)
-            || normalized.Contains("mic", StringComparison.Ordinal)
+            || Regex.IsMatch(normalized, @"\bmic\b")
             || normalized.Contains("in use", StringComparison.Ordinal)
             || normalized.Contains("device busy", StringComparison.Ordinal)
             || normalized.Contains("audio input", StringComparison.Ordinal)

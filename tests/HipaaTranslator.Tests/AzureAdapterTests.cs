@@ -12,7 +12,7 @@ public sealed class AzureAdapterTests
     private static readonly AzureServiceOptions Speech = new() { SpeechKey = "key", SpeechRegion = "local" };
 
     [Fact]
-    public async Task Recognition_returns_the_spoken_line_and_blank_or_missing_microphone_is_unavailable()
+    public async Task Recognition_returns_the_spoken_line_blank_speech_as_empty_and_missing_microphone_is_unavailable()
     {
         var mic = Path.Combine(Device.NewFolder(), "microphone.txt");
         File.WriteAllText(mic, "Where does it hurt\n\n");
@@ -21,7 +21,7 @@ public sealed class AzureAdapterTests
         {
             Environment.SetEnvironmentVariable(AudioConfig.MicrophoneFileVariable, mic);
             Assert.Equal("Where does it hurt", (await stt.RecognizeOnceAsync("en-US", default)).Text);
-            await Assert.ThrowsAsync<MicrophoneUnavailableException>(() => stt.RecognizeOnceAsync("en-US", default));
+            Assert.Equal(string.Empty, (await stt.RecognizeOnceAsync("en-US", default)).Text);
 
             Environment.SetEnvironmentVariable(AudioConfig.MicrophoneFileVariable, null);
             await Assert.ThrowsAsync<MicrophoneUnavailableException>(() => stt.RecognizeOnceAsync("en-US", default));

@@ -59,8 +59,8 @@ public sealed class SharedDeviceTests
         using (var device = await OpenSharedConversationAsync(server))
         {
             device.Host.Execute("say");
-            await device.DoAsync("ALERT: Microphone - Mic is in use.", "tap ProviderSpeakButton");
-            Assert.Equal("Mic unavailable", await device.Text("StatusLabel"));
+            await device.DoAsync("ALERT: Error - Error occured and has been logged", "tap ProviderSpeakButton");
+            Assert.Equal("Failed", await device.Text("StatusLabel"));
         }
 
         using (var device = await OpenSharedConversationAsync(server, mic: false))

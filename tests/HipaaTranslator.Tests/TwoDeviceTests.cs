@@ -1,9 +1,11 @@
+using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using HipaaTranslator.App;
 using HipaaTranslator.App.Services;
 using HipaaTranslator.App.Services.Api;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Storage;
 
 namespace HipaaTranslator.Tests;
 
@@ -72,7 +74,19 @@ public sealed class TwoDeviceTests
         await using var server = await TestServer.StartAsync();
         using var device = await Device.StartAsync(server);
         await device.StartSessionAsync(twoDevices: false);
-        var identity = (await device.Service<SessionAuthStore>().LoadAsync())!;
+        var store = device.Service<SessionAuthStore>();
+        var identity = (await store.LoadAsync())!;
+
+        // Once secure writes fail, a newer identity kept in the fallback wins over the older secure
+        // copy; once secure storage fails altogether, ending still clears the fallback.
+        var secure = new FailingSecureStorage(SecureStorage.Default);
+        typeof(SecureStorage).GetMethod("SetDefault", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [secure]);
+        var newer = identity with { ParticipantId = Guid.NewGuid() };
+        await store.SaveAsync(newer);
+        Assert.Equal(newer, await store.LoadAsync());
+        await store.SaveAsync(identity);
+        secure.FailAll = true;
+
         device.Host.Execute("back");
         await device.DoAsync("== MainPage", "back");
         Assert.Contains("list ActiveSessionsList: 1 row(s)", device.Show());
@@ -82,8 +96,24 @@ public sealed class TwoDeviceTests
         var screen = device.Show();
         Assert.Contains("list ActiveSessionsList: 0 row(s)", screen);
         Assert.Matches(@"list HistoryList: 1 row\(s\)\n.*Session \| label: \S+ \S+ - \S+ \S+ \| label: Estimated tokens: 0", screen);
-        Assert.Null(await device.Service<SessionAuthStore>().LoadAsync());
+        Assert.Null(await store.LoadAsync());
         Assert.NotNull(server.State.FindSession(identity.SessionId)!.Participants.Single().LeftUtc);
+    }
+
+    /// <summary>
+    /// Secure storage whose writes fail, and with <see cref="FailAll"/> its reads and removals too.
+    /// </summary>
+    private sealed class FailingSecureStorage(ISecureStorage inner) : ISecureStorage
+    {
+        public bool FailAll { get; set; }
+
+        public Task<string?> GetAsync(string key) => FailAll ? throw new InvalidOperationException("No secure storage.") : inner.GetAsync(key);
+
+        public Task SetAsync(string key, string value) => throw new InvalidOperationException("No secure storage.");
+
+        public bool Remove(string key) => FailAll ? throw new InvalidOperationException("No secure storage.") : inner.Remove(key);
+
+        public void RemoveAll() => throw new InvalidOperationException("No secure storage.");
     }
 
     [Fact]

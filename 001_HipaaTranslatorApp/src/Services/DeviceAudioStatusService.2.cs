@@ -1,3 +1,4 @@
+#if ANDROID
 using Android.Media;
 
 namespace HipaaTranslator.App.Services;
@@ -31,3 +32,4 @@ public sealed class DeviceAudioStatusService
         }
     }
 }
+#endif

@@ -298,8 +298,8 @@ public sealed class AppLogService : IAppLogService
             }
         }
 
-        // Always rewrites the buffer, so entries sent before a failure are dropped; an empty list
-        // clears it once everything is sent.
-        SaveBuffer(remaining);
+        // Always rewrites the buffer, so entries sent before a failure are dropped; entries buffered
+        // while this flush was sending are kept after the rest, and an empty list clears it.
+        SaveBuffer([.. remaining, .. LoadBuffer().Skip(buffered.Count)]);
     }
 }

@@ -24,7 +24,16 @@ public sealed class SessionAuthStore
         }
         catch
         {
-            // Some desktop targets do not expose reliable secure storage; keep a fallback.
+            // Some desktop targets do not expose reliable secure storage; keep a fallback, and drop
+            // an older secure copy so that it cannot win over this identity.
+            try
+            {
+                SecureStorage.Remove(CurrentSessionKey);
+            }
+            catch
+            {
+            }
+
             Preferences.Set(CurrentSessionFallbackKey, json);
         }
 
@@ -59,9 +68,16 @@ public sealed class SessionAuthStore
 
     public async Task ClearAsync()
     {
-        // Unlike the reads and writes, this removal is not wrapped, so an exception from secure
-        // storage here leaves the preference keys uncleared.
-        SecureStorage.Remove(CurrentSessionKey);
+        // Like the reads and writes, this removal is wrapped, so secure storage that throws still
+        // lets the preference keys be cleared.
+        try
+        {
+            SecureStorage.Remove(CurrentSessionKey);
+        }
+        catch
+        {
+        }
+
         Preferences.Remove(CurrentSessionFallbackKey);
         Preferences.Remove("current_session_id");
         Preferences.Remove("current_participant_id");

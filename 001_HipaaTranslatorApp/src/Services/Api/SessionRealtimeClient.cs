@@ -23,9 +23,11 @@ public sealed class SessionRealtimeClient(ApiSettings settings, IAppLogService l
     public async Task ConnectAsync(string accessToken, CancellationToken ct)
     {
         // Returns early only when fully connected; a connection that is still connecting or
-        // reconnecting is replaced by a new one.
+        // reconnecting is disposed, which stops it, and replaced by a new one.
         if (_connection is { State: HubConnectionState.Connected })
             return;
+        if (_connection is not null)
+            await _connection.DisposeAsync();
 
         // The access token travels inside the hub URI, so only the path part is written to the log
         // below.
