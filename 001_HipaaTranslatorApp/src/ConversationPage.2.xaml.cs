@@ -525,6 +525,11 @@ public partial class ConversationPage : ContentPage
 
     private void ApplyParticipantDimming(SessionRole? activeRole)
     {
+        // The resting panel colours follow the high-contrast preference.
+        var highContrast = _a11y.HighContrastPanels;
+        var patientBackground = Color.FromArgb(highContrast ? "#EAF4FF" : "#EAF5FF");
+        var doctorStroke = Color.FromArgb(highContrast ? "#8FC7A0" : "#9DCFB0");
+        var patientStroke = Color.FromArgb(highContrast ? "#8BBCE1" : "#9BC8E6");
         if (activeRole is null)
         {
             DoctorConversationPanel.Opacity = 1;
@@ -532,9 +537,9 @@ public partial class ConversationPage : ContentPage
             DoctorControlsPanel.Opacity = 1;
             PatientControlsPanel.Opacity = 1;
             DoctorConversationPanel.Background = Color.FromArgb("#EAF8EE");
-            PatientConversationPanel.Background = Color.FromArgb(_a11y.HighContrastPanels ? "#EAF4FF" : "#EAF5FF");
-            DoctorConversationPanel.Stroke = Color.FromArgb(_a11y.HighContrastPanels ? "#8FC7A0" : "#9DCFB0");
-            PatientConversationPanel.Stroke = Color.FromArgb(_a11y.HighContrastPanels ? "#8BBCE1" : "#9BC8E6");
+            PatientConversationPanel.Background = patientBackground;
+            DoctorConversationPanel.Stroke = doctorStroke;
+            PatientConversationPanel.Stroke = patientStroke;
             return;
         }
 
@@ -544,9 +549,9 @@ public partial class ConversationPage : ContentPage
         DoctorControlsPanel.Opacity = isProvider ? 1.0 : 0.58;
         PatientControlsPanel.Opacity = isProvider ? 0.58 : 1.0;
         DoctorConversationPanel.Background = Color.FromArgb("#EAF8EE");
-        PatientConversationPanel.Background = Color.FromArgb(_a11y.HighContrastPanels ? "#EAF4FF" : "#EAF5FF");
-        DoctorConversationPanel.Stroke = isProvider ? Color.FromArgb("#62B98A") : Color.FromArgb(_a11y.HighContrastPanels ? "#8FC7A0" : "#9DCFB0");
-        PatientConversationPanel.Stroke = isProvider ? Color.FromArgb(_a11y.HighContrastPanels ? "#8BBCE1" : "#9BC8E6") : Color.FromArgb("#5BA3D4");
+        PatientConversationPanel.Background = patientBackground;
+        DoctorConversationPanel.Stroke = isProvider ? Color.FromArgb("#62B98A") : doctorStroke;
+        PatientConversationPanel.Stroke = isProvider ? patientStroke : Color.FromArgb("#5BA3D4");
     }
 
     private void StartPulseAnimation(SessionRole role)

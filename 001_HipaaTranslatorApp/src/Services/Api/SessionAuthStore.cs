@@ -26,14 +26,7 @@ public sealed class SessionAuthStore
         {
             // Some desktop targets do not expose reliable secure storage; keep a fallback, and drop
             // an older secure copy so that it cannot win over this identity.
-            try
-            {
-                SecureStorage.Remove(CurrentSessionKey);
-            }
-            catch
-            {
-            }
-
+            RemoveSecureCopy();
             Preferences.Set(CurrentSessionFallbackKey, json);
         }
 
@@ -70,6 +63,15 @@ public sealed class SessionAuthStore
     {
         // Like the reads and writes, this removal is wrapped, so secure storage that throws still
         // lets the preference keys be cleared.
+        RemoveSecureCopy();
+        Preferences.Remove(CurrentSessionFallbackKey);
+        Preferences.Remove("current_session_id");
+        Preferences.Remove("current_participant_id");
+        await Task.CompletedTask;
+    }
+
+    private static void RemoveSecureCopy()
+    {
         try
         {
             SecureStorage.Remove(CurrentSessionKey);
@@ -77,10 +79,5 @@ public sealed class SessionAuthStore
         catch
         {
         }
-
-        Preferences.Remove(CurrentSessionFallbackKey);
-        Preferences.Remove("current_session_id");
-        Preferences.Remove("current_participant_id");
-        await Task.CompletedTask;
     }
 }
