@@ -19,7 +19,7 @@ public partial class ConversationPage : ContentPage
     public ConversationPage()
     {
         InitializeComponent();
-        DisplayMean.ItemTemplate = new DataTemplate(CreateRowView);
+        StoredTranscriptList.ItemTemplate = new DataTemplate(CreateRowView);
         RefreshRows();
     }
 
@@ -55,6 +55,6 @@ public partial class ConversationPage : ContentPage
             });
         // ItemsSource is assigned the same List instance on every refresh, and a plain List raises
         // no change notifications, so rows added here may not show until the source is replaced.
-        DisplayMean.ItemsSource = _rows;
+        StoredTranscriptList.ItemsSource = _rows;
     }
 }

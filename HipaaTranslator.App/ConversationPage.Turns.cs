@@ -61,20 +61,20 @@ public partial class ConversationPage : ContentPage
         }
     }
 
-    private (string SourceLang, string SafeText, string TargetLang, string DisplayText, bool ApplyToggle) ResolveRoute(SessionRole role)
+    private (string SourceLocale, string SourceLang, string TargetLang, string TargetLocale, bool SpeakOut) ResolveRoute(SessionRole role)
     {
         var provider = GetProvider();
         var patient = GetPatient();
 
         return role switch
         {
-            SessionRole.Provider => (provider.Item1, provider.Item2, patient.Item2, patient.Item1, PatientSpeakOutToggle.IsToggled),
-            SessionRole.Patient => (patient.Item1, patient.Item2, provider.Item2, provider.Item1, ProviderSpeakOutToggle.IsToggled),
-            _ => (provider.Item1, provider.Item2, patient.Item2, patient.Item1, false)
+            SessionRole.Provider => (provider.locale, provider.lang, patient.lang, patient.locale, PatientSpeakOutToggle.IsToggled),
+            SessionRole.Patient => (patient.locale, patient.lang, provider.lang, provider.locale, ProviderSpeakOutToggle.IsToggled),
+            _ => (provider.locale, provider.lang, patient.lang, patient.locale, false)
         };
     }
 
-    private (string DisplayText, string SpeakLocale) ResolveRowPlayback(UtterancePayload payload)
+    private (string SpeakText, string SpeakLocale) ResolveRowPlayback(UtterancePayload payload)
     {
         var isLocalSpeakerRow = !_sharedDeviceMode && payload.SpeakerRole == EffectiveLocalRole();
         if (isLocalSpeakerRow)

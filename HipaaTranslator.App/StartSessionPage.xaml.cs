@@ -111,9 +111,9 @@ public partial class StartSessionPage : ContentPage
             var webBase = _settings.ApiBaseUrl.TrimEnd('/');
             if (webBase.EndsWith("/api", StringComparison.OrdinalIgnoreCase))
                 webBase = webBase[..^"/api".Length];
-            var aad = await SessionKeyBootstrap.ExportSharedSecretAsync(created.SessionId);
+            var sharedSecret = await SessionKeyBootstrap.ExportSharedSecretAsync(created.SessionId);
             var tokenSegment = Uri.EscapeDataString(invite.InviteToken);
-            var secretSegment = Uri.EscapeDataString(aad);
+            var secretSegment = Uri.EscapeDataString(sharedSecret);
             // The secret travels after "#", so browsers keep it out of the request sent to the
             // server; only the join page script can read it. The token stays in the query string.
             var inviteLink = $"{webBase}/join?token={tokenSegment}#secret={secretSegment}";
