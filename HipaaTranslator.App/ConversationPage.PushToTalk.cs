@@ -53,8 +53,7 @@ public partial class ConversationPage : ContentPage
         _isPushToTalkActive = true;
         // Speech is always recognized as US English here; the recipient language from settings is
         // used only for reading messages aloud. Recognition listens while the button is held.
-        var culture = new System.Globalization.CultureInfo("en-US");
-        _pushToTalkRecognition = _speechToText.RecognizeOnceAsync(culture.Name, CancellationToken.None);
+        _pushToTalkRecognition = _speechToText.RecognizeOnceAsync("en-US", CancellationToken.None);
         await UpdateStatusAsync("Listening...");
         
         try 

@@ -17,7 +17,7 @@ public partial class ConversationPage : ContentPage
 
         // Strong pulses blink faster: 140 ms per phase against 200 ms, so one bright-plus-base
         // cycle is 280 ms or 400 ms.
-        var duration = (uint)(pulseStyle == PulseStyle.Strong ? 140 : 200);
+        var duration = pulseStyle == PulseStyle.Strong ? 140 : 200;
         var bright = pulseStyle == PulseStyle.Strong ? Color.FromArgb("#22C55E") : Color.FromArgb("#16A34A");
         var baseGreen = pulseStyle == PulseStyle.Strong ? Color.FromArgb("#15803D") : Color.FromArgb("#166534");
 
@@ -29,9 +29,9 @@ public partial class ConversationPage : ContentPage
             while (!ct.IsCancellationRequested)
             {
                 await MainThread.InvokeOnMainThreadAsync(() => button.BackgroundColor = bright);
-                await Task.Delay((int)duration, ct);
+                await Task.Delay(duration, ct);
                 await MainThread.InvokeOnMainThreadAsync(() => button.BackgroundColor = baseGreen);
-                await Task.Delay((int)duration, ct);
+                await Task.Delay(duration, ct);
             }
         }
         catch (OperationCanceledException)

@@ -118,7 +118,7 @@ public sealed class SessionRealtimeClient(ApiSettings settings, IAppLogService l
         if (_connection is not { State: HubConnectionState.Connected })
             return;
 
-        await _connection.InvokeAsync("NotifyNewEvent", (object)seq, ct);
+        await _connection.InvokeAsync("NotifyNewEvent", seq, ct);
     }
 
     private static ParticipantPresence? ParsePresence(JsonElement payload)
